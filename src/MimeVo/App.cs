@@ -1,0 +1,6 @@
+namespace MimeVo
+{
+    public partial class App : System.Windows.Application
+    {
+    }
+}
