@@ -316,8 +316,8 @@ namespace MimeVo
                 // Begin acquisition.
                 if(btnConnect.IsEnabled)
                 {
-                    // btnConnect_Click itself continues into acquisition and database saving when
-                    // AutoStart is set.
+                    // btnConnect_Click itself continues into acquisition, and database saving when
+                    // AutoStartSaveToDB is set.
                     btnConnect_Click(new Object(), new RoutedEventArgs());
                 } 
                 else
@@ -1309,6 +1309,7 @@ namespace MimeVo
                         }
                         clients[i].tbxLog.AppendText(" > Aborted.\r\n");
                         clients[i].tbxLog.AppendText(clientPCs[i].Error + "\r\n");
+                        clientPCs[i] = null;
                         SetStatusMessage("Ready.", false);
                         this.IsEnabled = true;
                         return;
@@ -1429,7 +1430,7 @@ namespace MimeVo
         /// <summary>
         /// Builds the sensor selection and per-sensor parameters for each connected client, creates
         /// one server per selected sensor, wires up the frame handlers, and moves to Acquiring.
-        /// When AutoStart is set, it goes on to database saving.
+        /// When AutoStart and its Save to database option are set, it goes on to database saving.
         /// </summary>
         private void btnBeginAcquisition_Click(object sender, RoutedEventArgs e)
         {
@@ -1724,7 +1725,7 @@ namespace MimeVo
             this.IsEnabled = true;
 
             // Auto save to DB
-            if (AutoStart && AutoStartOK[0] && AutoStartOK[1] && btnBeginSaveToDB.IsEnabled)
+            if (AutoStart && AutoStartSaveToDB && AutoStartOK[0] && AutoStartOK[1] && btnBeginSaveToDB.IsEnabled)
             {
                 btnBeginSaveToDB_Click(new Object(), new RoutedEventArgs());
             }

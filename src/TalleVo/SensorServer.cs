@@ -178,7 +178,7 @@ namespace TalleVo
                 netStream = new NetworkStream(s);
                 InitializeSensor(sensorIndex, selection);
 
-                Task.Run(() => AcquireFrame());
+                Task.Factory.StartNew(() => AcquireFrame(), TaskCreationOptions.LongRunning); //a thread of its own: the loop waits on the network
             }
             catch (SocketException e)
             {

@@ -11,7 +11,7 @@ namespace TalleVo.Tests
         [Fact]
         public async Task ConnectWhereNothingListensFailsWithError()
         {
-            var client = new ClientPC(IPAddress.Parse("127.0.0.9"), 7011, 0, "Nobody", new Dictionary<string, string>[SensorUtils.EnumSensors()]);
+            var client = new ClientPC(IPAddress.Parse("127.0.0.8"), 7011, 0, "Nobody", new Dictionary<string, string>[SensorUtils.EnumSensors()]);
 
             Assert.False(await client.Connect(SensorUtils.SensorDictionary(1)));
             Assert.NotEqual("", client.Error);
