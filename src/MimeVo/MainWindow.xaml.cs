@@ -907,6 +907,11 @@ namespace MimeVo
                     allSaved.Add(await writerDB.WriteBandPersonIDs(BandPersonIDs[key].start, BandPersonIDs[key].end, BandPersonIDs[key].session, BandPersonIDs[key].sensorType, BandPersonIDs[key].sensorID, BandPersonIDs[key].personID));
                 }
             }
+            if (holdRelations.Count > 0)
+            {
+                // LoadLastRelations reads these back at the next start.
+                File.WriteAllLines("relations.txt", holdRelations);
+            }
 
             // With no defined relations allSaved is empty, and All() returns true, so no error is
             // shown.
@@ -1674,6 +1679,11 @@ namespace MimeVo
 
                     for(var j = 0; j < serverCounter[i]; j++)
                     {
+                        if (clientPCs[i].Servers[j].sensorType == SensorType.Wristband)
+                        {
+                            askBandPersonIDs[Tuple.Create(i, j)] = false;
+                            BandPersonIDs[Tuple.Create(i, j)] = new BandPersonRelation();
+                        }
                         clientPCs[i].Servers[j].PropertyChanged += sensorEventHandler[clientPCs[i].Servers[j].sensorType];
                     }
                 }
@@ -2878,6 +2888,11 @@ namespace MimeVo
                     this.writerFile[(Int32)SensorType.Wristband].WriteData(data);
                     CheckFileErrors(SensorType.Wristband);
                 });
+            }
+            if (askBandPersonIDs.TryGetValue(Tuple.Create(pcIndex, srvIndex), out var ask) && ask)
+            {
+                var band = Serialization.Deserialize<WristbandFrame>(this.clientPCs[pcIndex].Servers[srvIndex].FrameWristbandBytes);
+                DefineBandPersonRelation(SensorType.Wristband, band.SensorID, pcIndex, srvIndex);
             }
             if (writeDataToDB)
             {
