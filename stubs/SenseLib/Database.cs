@@ -73,8 +73,7 @@ namespace SenseLib.Utils.DataIO
         public const string BandPersonCollection = "BandPersonRelation";
 
         private readonly string database;
-        private readonly List<string> errors = new List<string>();
-        private int errorCount;
+        private readonly Logger errors = new Logger(int.MaxValue, "", true);
 
         public DBWriter(string db)
         {
@@ -114,11 +113,7 @@ namespace SenseLib.Utils.DataIO
                 }
                 catch (Exception e)
                 {
-                    lock (errors)
-                    {
-                        errorCount++;
-                        errors.Add(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + e.Message);
-                    }
+                    errors.Add(e);
                 }
             });
         }
@@ -145,21 +140,17 @@ namespace SenseLib.Utils.DataIO
 
         public int GetErrorCount()
         {
-            lock (errors) return errorCount;
+            return errors.GetEvents()?.Length ?? 0;
         }
 
         public string[] GetErrors()
         {
-            lock (errors) return errors.Count == 0 ? null : errors.ToArray();
+            return errors.GetEvents();
         }
 
         public void ClearErrors()
         {
-            lock (errors)
-            {
-                errors.Clear();
-                errorCount = 0;
-            }
+            errors.Clear();
         }
     }
 

@@ -21,8 +21,7 @@ namespace SenseLib.Utils.DataIO
 
         private readonly FileStream stream;
         private readonly bool frames;
-        private readonly List<string> errors = new List<string>();
-        private int errorCount;
+        private readonly Logger errors = new Logger(int.MaxValue, "", true);
 
         public FileWriter(string directory, SensorType type, string name, bool frames)
             : this(Path.Combine(directory, type + (name == "" ? "" : " " + name) + " " + DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss.fff") + ".txt"), frames)
@@ -70,21 +69,17 @@ namespace SenseLib.Utils.DataIO
 
         public int GetErrorCount()
         {
-            lock (errors) return errorCount;
+            return errors.GetEvents()?.Length ?? 0;
         }
 
         public string[] GetErrors()
         {
-            lock (errors) return errors.Count == 0 ? null : errors.ToArray();
+            return errors.GetEvents();
         }
 
         public void ClearErrors()
         {
-            lock (errors)
-            {
-                errors.Clear();
-                errorCount = 0;
-            }
+            errors.Clear();
         }
 
         private void Write(byte[] bytes)
@@ -98,11 +93,7 @@ namespace SenseLib.Utils.DataIO
             }
             catch (Exception e)
             {
-                lock (errors)
-                {
-                    errorCount++;
-                    errors.Add(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + e.Message);
-                }
+                errors.Add(e);
             }
         }
     }

@@ -111,6 +111,10 @@ namespace TalleVo.Tests
                 Assert.True(client.IsConnected);
                 Assert.Equal(Devices(SensorType.Kinect, SensorType.Wristband, SensorType.Wristband), client.AvailableSensors);
                 Assert.True(Math.Abs(client.TimeDifference.TotalSeconds) < 1);
+
+                // a second Connect and Check Devices only asks again, over the same connection
+                await client.GetSensors(Devices(SensorType.Kinect), Parameters());
+                Assert.Equal(Devices(SensorType.Kinect), client.AvailableSensors);
                 client.Disconnect();
             }
         }
