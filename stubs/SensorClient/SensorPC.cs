@@ -146,7 +146,7 @@ namespace SensorClient
                         var sensorType = (SensorType)reader.ReadInt32();
                         var parameters = Serialization.Deserialize<Dictionary<string, string>[]>(ReadPackage(reader));
                         int index;
-                        lock (served) index = served[sensorType]++;
+                        lock (served) index = served[sensorType]++ % Math.Max(1, sensors[sensorType]); // the same IDs at every acquisition
                         var listener = new TcpListener(address, port);
                         listener.Start();
                         Keep(listener.Server);
