@@ -91,11 +91,8 @@ namespace SenseLib.Utils
             lock (events)
             {
                 events.Enqueue(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + message);
-                if (events.Count >= capacity)
-                {
-                    if (file != "") Flush();
-                    else events.Dequeue();
-                }
+                if (file != "" && events.Count >= capacity) Flush();
+                else if (events.Count > capacity) events.Dequeue();
             }
         }
 
