@@ -289,9 +289,9 @@ namespace MimeVo
             var counter = (Int32)AutoStartTimer.Tag;
             AutoStartTimer.Tag = counter + 1;
 
-            // The user already connected or started acquiring, so the automation steps back and
-            // does not interfere.
-            if(appState != ApplicationState.Idle)
+            // The user already connected or started acquiring, or turned the automatic start off,
+            // so the automation steps back and does not interfere.
+            if(appState != ApplicationState.Idle || !AutoStart)
             {
                 AutoStartTimer.Stop();
                 // The handler is detached and the field set to null so that a later tick cannot
@@ -1669,7 +1669,7 @@ namespace MimeVo
 
             for(var i = 0; i < 2; i++)
             {
-                if(serverCounter[i] > 0)
+                if(clientPCs[i] != null)
                 {
                     // CreateServers adds (client, server) entries to sensorHolder, which is passed
                     // by ref, for each server it starts.

@@ -247,6 +247,7 @@ namespace TalleVo
                     {
                         break;
                     }
+                    connections.Add(Port);
 
                     //Sends Port (int), as Sensor type (int), as Children (int) and parameters (Dictionary)
                     netStream.WriteByte(4);

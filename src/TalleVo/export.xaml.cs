@@ -612,17 +612,17 @@ namespace TalleVo
 
 		private async void btnExport_Click(object sender, RoutedEventArgs e)
 		{
+			if (Directory.Exists(tbxDirectory.Text) == false)
+			{
+				SetStatusMessage("Export directory not found.");
+				return;
+			}
+
 			// A trailing separator is added because every output path is built by plain string
 			// concatenation onto this directory.
 			if (tbxDirectory.Text.EndsWith(Path.DirectorySeparatorChar.ToString()) == false)
 			{
 				tbxDirectory.Text += Path.DirectorySeparatorChar;
-			}
-
-			if (Directory.Exists(tbxDirectory.Text) == false)
-			{
-				SetStatusMessage("Export directory not found.");
-				return;
 			}
 
 			long docsCount = nDocuments;
@@ -812,7 +812,7 @@ namespace TalleVo
 							data = Transform.TextToColor(data, kinFrame, "Person ", true, 0.5, false);	// Overlay person's tracking ID.
 
 							vidOut["ColorKinect"].WriteFrame(data, bson["_id"].ToUniversalTime().AddHours(delta).ToString("yyyy-MM-dd HH:mm:ss:fff") + " - frame: " + docsCounter.ToString());
-							frameIDs.Add(bson["_id"].ToUniversalTime().AddHours(delta).ToString("yyyy-MM-dd HH:mm:ss:fff") + " @ " + docsCounter.ToString());
+							frameIDs.Add(bson["_id"].ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss:fff") + " @ " + docsCounter.ToString());
 						}
 					}
 

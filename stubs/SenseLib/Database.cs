@@ -156,7 +156,7 @@ namespace SenseLib.Utils.DataIO
 
     /// <summary>
     /// Each query (EnumDocuments, QueryDB) becomes the current one and restarts the reading;
-    /// Distinct and EnumDocumentsWithValue look within it.
+    /// EnumDocumentsWithValue looks within it, Distinct within the whole collection.
     /// </summary>
     public class DBReader
     {
@@ -201,7 +201,7 @@ namespace SenseLib.Utils.DataIO
 
         public Task<List<string>> Distinct(SensorType type, string field)
         {
-            return Task.Run(() => Within(type).Select(d => d.GetValue(field, BsonNull.Value))
+            return Task.Run(() => Collections.ReadAll(DatabaseName, type.ToString()).Select(d => d.GetValue(field, BsonNull.Value))
                 .Where(v => v != BsonNull.Value).Select(v => v.ToString()).Distinct().ToList());
         }
 

@@ -63,7 +63,14 @@ namespace SenseLib.Utils.DataIO
         {
             lock (stream)
             {
-                stream.Dispose();
+                try
+                {
+                    stream.Dispose();
+                }
+                catch (Exception e)
+                {
+                    errors.Add(e);
+                }
             }
         }
 
@@ -114,13 +121,19 @@ namespace SenseLib.Utils.DataIO
             this.maxRecord = maxRecord;
         }
 
-        /// <summary>Counts the intact records, then starts reading again from the beginning.</summary>
+        /// <summary>Counts the records, 0 when one is damaged, then starts reading again from the beginning.</summary>
         public long EnumFrames()
         {
             stream.Position = 0;
             long count = 0;
-            while ((ReadFrame() ?? TryReadFrame()) != EoF)
+            byte[] data;
+            while ((data = ReadFrame()) != EoF)
             {
+                if (data == null)
+                {
+                    count = 0;
+                    break;
+                }
                 count++;
             }
             stream.Position = 0;

@@ -195,6 +195,7 @@ namespace SensorClient
                     return;
                 }
                 if (command < 171 || command > 176) continue; // 200 pause and 201 resume: frames are only sent when asked
+                if (clock.Elapsed.TotalSeconds * hz > counter + 1) counter = (long)(clock.Elapsed.TotalSeconds * hz); // behind by more than a period (a pause, a late request): skip ahead, owe nothing
                 var due = TimeSpan.FromSeconds(counter / hz);
                 if (due > clock.Elapsed) Thread.Sleep(due - clock.Elapsed);
                 var frame = Serialization.Serialize(MakeFrame(type, id, index, counter++, selection, parameters[0]));

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
@@ -215,30 +216,37 @@ namespace TalleVo.Tests
         }
 
         [Fact]
-        public async Task BusyBasePortIsSkipped()
+        public async Task BusyBasePortsAreSkippedAndEachServerGetsAPortOfItsOwn()
         {
+            var address = IPAddress.Parse("127.0.0.7");
             int busy = ConnectionInfo.GetRandomPort(1, 20000, 30000)[0];
-            var blocker = new TcpListener(IPAddress.Parse("127.0.0.7"), busy);
-            blocker.Start();
+            var blockers = new[] { new TcpListener(address, busy), new TcpListener(address, busy + 1) };
+            foreach (var blocker in blockers) blocker.Start();
             try
             {
-                using (var pc = new SensorPC(IPAddress.Parse("127.0.0.7"), new[] { SensorType.Wristband }))
+                using (var pc = new SensorPC(address, new[] { SensorType.Wristband, SensorType.Wristband }))
                 {
                     pc.Start();
                     var client = await Connect("127.0.0.7", busy);
                     var table = Table();
 
-                    client.CreateServers(Devices(SensorType.Wristband), new KinectSelection(), Parameters(), ref table);
+                    client.CreateServers(Devices(SensorType.Wristband, SensorType.Wristband), new KinectSelection(), Parameters(), ref table);
 
-                    Assert.Single(table[(int)SensorType.Wristband]);
-                    var frames = Collect(client.Servers[0]);
-                    WaitFor(() => frames.Count >= 1, "frames on the other port");
+                    Assert.Equal(2, table[(int)SensorType.Wristband].Count);
+                    var frames = client.Servers.Select(Collect).ToArray();
+                    WaitFor(() => frames.All(f => f.Count >= 1), "frames on the other ports");
+                    var ports = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+                        .Where(c => c.RemoteEndPoint.Address.Equals(address) && c.RemoteEndPoint.Port != SensorPC.ControlPort)
+                        .Select(c => c.RemoteEndPoint.Port).ToList();
+                    Assert.Equal(2, ports.Distinct().Count());
+                    Assert.DoesNotContain(busy, ports);
+                    Assert.DoesNotContain(busy + 1, ports);
                     StopAll(client);
                 }
             }
             finally
             {
-                blocker.Stop();
+                foreach (var blocker in blockers) blocker.Stop();
             }
         }
     }
