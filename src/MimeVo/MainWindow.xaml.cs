@@ -1669,10 +1669,11 @@ namespace MimeVo
 
             for(var i = 0; i < 2; i++)
             {
-                if(clientPCs[i] != null)
+                if(clientPCs[i] != null && totalCounter > 0)
                 {
                     // CreateServers adds (client, server) entries to sensorHolder, which is passed
                     // by ref, for each server it starts.
+                    // A connected client with nothing to acquire gets an empty Servers array.
                     clientPCs[i].CreateServers(SelectedSensors[i], kinectOptions[i], parameters[i], ref sensorHolder);
                     clients[i].tbxLog.AppendText(" > Beginning acquisition (" + DateTime.Now.ToString() + ") \r\n");
                     clients[i].tbxLog.ScrollToEnd();
