@@ -892,11 +892,11 @@ namespace MimeVo
         /// </summary>
         private async Task FinalizeBandPersonRelations()
         {
-            var allSaved = new List<Boolean>();
+            var writes = new List<Task<Boolean>>();
             var holdRelations = new List<String>();
 
-            // Each entry's fields are modified, but the dictionary itself is not, so enumerating
-            // Keys stays valid across the awaits.
+            // Every write is started before the first await, so a Stop Acquisition that clears
+            // the dictionary cannot change it during the enumeration.
             foreach(var key in BandPersonIDs.Keys)
             {
                 if(BandPersonIDs[key].personID != "")
@@ -904,9 +904,10 @@ namespace MimeVo
                     BandPersonIDs[key].end = DateTime.Now;
                     BandPersonIDs[key].session = Session;
                     holdRelations.Add(BandPersonIDs[key].sensorID + " ==> " + BandPersonIDs[key].personID);
-                    allSaved.Add(await writerDB.WriteBandPersonIDs(BandPersonIDs[key].start, BandPersonIDs[key].end, BandPersonIDs[key].session, BandPersonIDs[key].sensorType, BandPersonIDs[key].sensorID, BandPersonIDs[key].personID));
+                    writes.Add(writerDB.WriteBandPersonIDs(BandPersonIDs[key].start, BandPersonIDs[key].end, BandPersonIDs[key].session, BandPersonIDs[key].sensorType, BandPersonIDs[key].sensorID, BandPersonIDs[key].personID));
                 }
             }
+            var allSaved = await Task.WhenAll(writes);
             if (holdRelations.Count > 0)
             {
                 // LoadLastRelations reads these back at the next start.
@@ -934,10 +935,10 @@ namespace MimeVo
                 {
                     if(frame.BodyFrame[j].skeletonData.jointsRaw != null)
                     {
-                        line += "," + frame.BodyFrame[j].skeletonData.jointsRaw[i].x.ToString();
-                        line += "," + frame.BodyFrame[j].skeletonData.jointsRaw[i].y.ToString();
-                        line += "," + frame.BodyFrame[j].skeletonData.jointsRaw[i].z.ToString();
-                        line += "," + frame.BodyFrame[j].skeletonData.jointsRaw[i].confidence.ToString();
+                        line += "," + frame.BodyFrame[j].skeletonData.jointsRaw[i].x.ToString(CultureInfo.InvariantCulture);
+                        line += "," + frame.BodyFrame[j].skeletonData.jointsRaw[i].y.ToString(CultureInfo.InvariantCulture);
+                        line += "," + frame.BodyFrame[j].skeletonData.jointsRaw[i].z.ToString(CultureInfo.InvariantCulture);
+                        line += "," + frame.BodyFrame[j].skeletonData.jointsRaw[i].confidence.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -1331,7 +1332,16 @@ namespace MimeVo
                     {
                         clientPCs[i].UpdateName(clients[i].ClientName);
                     }
-                    await clientPCs[i].GetSensors(SelectedSensors[i], parameters);
+                    try
+                    {
+                        await clientPCs[i].GetSensors(SelectedSensors[i], parameters);
+                    }
+                    catch (Exception ex)
+                    {
+                        // A lost connection fails the refresh: it is ended here and reported below.
+                        clientPCs[i].Disconnect();
+                        clients[i].tbxLog.AppendText(ex.Message + "\r\n");
+                    }
                 }
 
                 // IsConnected is checked after both branches. A failed refresh drops the ClientPC,
@@ -1858,6 +1868,16 @@ namespace MimeVo
                 clients[i].cbxClient.IsEnabled = true;
             }
 
+            // Saving ends with the acquisition: the writers are closed and the relations written.
+            if (writeDataToFile)
+            {
+                btnStopSaveToFile_Click(sender, e);
+            }
+            if (writeDataToDB)
+            {
+                btnStopSaveToDB_Click(sender, e);
+            }
+
             for (var i = 0; i < SensorUtils.EnumSensors(); i++)
             {
                 sensorHolder[i].Clear();
@@ -1907,12 +1927,16 @@ namespace MimeVo
                 {
                     if (Directory.Exists(tbxSaveFilePath.Text))
                     {
-                        // Writers opened before a failure stay assigned. Only the button state
-                        // decides whether frames are written.
+                        // Writers opened before a failure are closed again. Only the button
+                        // state decides whether frames are written.
                         try
                         { writerFile[i] = new FileWriter(tbxSaveFilePath.Text, (SensorType)i, "", true); }
                         catch (Exception ex)
                         {
+                            for (var k = 0; k < i; k++)
+                            {
+                                if (sensorHolder[k].Count > 0) writerFile[k].Close();
+                            }
                             MessageBox.Show("The text file for " + ((SensorType)i).ToString() + " could not be created.\r\n" + ex.Message, "Save to File", MessageBoxButton.OK, MessageBoxImage.Error);
                             return;
                         }
@@ -2233,15 +2257,16 @@ namespace MimeVo
                                 if (frame.WidthGray == 0) frame.WidthGray = 512;
                                 if (frame.HeightGray == 0) frame.HeightGray = 424;
                             }
-                            Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                            // The progress bar is updated every 100 frames, to limit dispatcher
+                            // traffic, with the count of that moment.
+                            var progress = counter;
+                            if (progress % maxErrors == 0)
                             {
-                                // The progress bar is updated every 100 frames, to limit
-                                // dispatcher traffic.
-                                if (counter % maxErrors == 0)
+                                Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                                 {
-                                    pbVideoFromFile.Value = counter;
-                                }
-                            }), DispatcherPriority.Background);
+                                    pbVideoFromFile.Value = progress;
+                                }), DispatcherPriority.Background);
+                            }
                         }
                         foreach (var Id in dictID.Keys.ToArray())
                         {
@@ -2309,8 +2334,11 @@ namespace MimeVo
                     }
                     var ids = File.ReadAllLines(dialogIDs.FileName);
                     var labels = File.ReadAllLines(dialogLabels.FileName);
-                    // The Kinect ID is the file name with "Kinect " and " FrameIDs.txt" removed.
+                    // The Kinect ID is the file name with "Kinect " and " FrameIDs.txt" removed, and
+                    // for a Video from File one ("<input name>_<SensorID> FrameIDs.txt") all up to
+                    // the last "_".
                     var kinectID = dialogIDs.SafeFileName.Replace("Kinect ", "").Replace(" FrameIDs.txt", "");
+                    kinectID = kinectID.Substring(kinectID.LastIndexOf('_') + 1);
                     var dictLabelsToIDs = new Dictionary<Int32, DateTime>();
                     foreach(var l in ids)
                     {
@@ -2625,17 +2653,18 @@ namespace MimeVo
         private void srvKinectBytes_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             var pcIndex = ((SensorServer)sender).parentPCindex;
+            var frameBytes = ((SensorServer)sender).FrameKinectBytes;
             var srvIndex = ((SensorServer)sender).Index;
             var clientName = clientPCs[pcIndex].Name;
 
             // Save the data
             if (this.writeDataToFile)
             {
-                // Neither the file nor the database task captures the frame bytes. Each one reads
-                // the server's current buffer when it runs, which may by then be a newer frame.
+                // The file and the database tasks take the notified frame's bytes, not the
+                // server's buffer, which may by then hold a newer frame.
                 Task.Run(() =>
                 {
-                    var data = this.clientPCs[pcIndex].Servers[srvIndex].FrameKinectBytes;
+                    var data = frameBytes;
                     var frame = Serialization.Deserialize<KinectFrame>(data);
                     // The client timestamp is shifted by the measured clock difference to server
                     // time before it is stored.
@@ -2649,7 +2678,7 @@ namespace MimeVo
             {
                 Task.Run(async () =>
                 {
-                    var data = this.clientPCs[pcIndex].Servers[srvIndex].FrameKinectBytes;
+                    var data = frameBytes;
                     var frame = Serialization.Deserialize<KinectFrame>(data);
                     // The database record uses the corrected Kinect timestamp. The other sensor
                     // types use the server's receive time instead.
@@ -2723,6 +2752,7 @@ namespace MimeVo
         private void srvLocalizationBytes_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             var pcIndex = ((SensorServer)sender).parentPCindex;
+            var frameBytes = ((SensorServer)sender).FrameLocalizationBytes;
             var srvIndex = ((SensorServer)sender).Index;
             var clientName = clientPCs[pcIndex].Name;
 
@@ -2731,7 +2761,7 @@ namespace MimeVo
             {
                 Task.Run(() =>
                 {
-                    var data = this.clientPCs[pcIndex].Servers[srvIndex].FrameLocalizationBytes;
+                    var data = frameBytes;
                     this.writerFile[(Int32)SensorType.Localization].WriteData(data);
                     CheckFileErrors(SensorType.Localization);
                 });
@@ -2740,7 +2770,7 @@ namespace MimeVo
             {
                 Task.Run(async () =>
                 {
-                    var data = this.clientPCs[pcIndex].Servers[srvIndex].FrameLocalizationBytes;
+                    var data = frameBytes;
                     var frame = Serialization.Deserialize<LocalizationFrame>(data);
                     await this.writerDB.WriteData(SensorType.Localization, DateTime.Now, Session, clientName, frame);
                     CheckDatabaseErrors();
@@ -2775,6 +2805,7 @@ namespace MimeVo
         private void srvSleepSensorBytes_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             var pcIndex = ((SensorServer)sender).parentPCindex;
+            var frameBytes = ((SensorServer)sender).FrameSleepSensorBytes;
             var srvIndex = ((SensorServer)sender).Index;
             var clientName = clientPCs[pcIndex].Name;
 
@@ -2783,7 +2814,7 @@ namespace MimeVo
             {
                 Task.Run(() =>
                 {
-                    var data = this.clientPCs[pcIndex].Servers[srvIndex].FrameSleepSensorBytes;
+                    var data = frameBytes;
                     this.writerFile[(Int32)SensorType.SleepSensor].WriteData(data);
                     CheckFileErrors(SensorType.SleepSensor);
                 });
@@ -2792,7 +2823,7 @@ namespace MimeVo
             {
                 Task.Run(async () =>
                 {
-                    var data = this.clientPCs[pcIndex].Servers[srvIndex].FrameSleepSensorBytes;
+                    var data = frameBytes;
                     var frame = Serialization.Deserialize<SleepSensorFrame>(data);
                     await this.writerDB.WriteData(SensorType.SleepSensor, DateTime.Now, Session, clientName, frame);
                     CheckDatabaseErrors();
@@ -2826,6 +2857,7 @@ namespace MimeVo
         private void srvPillDispenserBytes_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             var pcIndex = ((SensorServer)sender).parentPCindex;
+            var frameBytes = ((SensorServer)sender).FramePillDispenserBytes;
             var srvIndex = ((SensorServer)sender).Index;
             var clientName = clientPCs[pcIndex].Name;
 
@@ -2834,7 +2866,7 @@ namespace MimeVo
             {
                 Task.Run(() =>
                 {
-                    var data = this.clientPCs[pcIndex].Servers[srvIndex].FramePillDispenserBytes;
+                    var data = frameBytes;
                     this.writerFile[(Int32)SensorType.PillDispenser].WriteData(data);
                     CheckFileErrors(SensorType.PillDispenser);
                 });
@@ -2843,7 +2875,7 @@ namespace MimeVo
             {
                 Task.Run(async () =>
                 {
-                    var data = this.clientPCs[pcIndex].Servers[srvIndex].FramePillDispenserBytes;
+                    var data = frameBytes;
                     var frame = Serialization.Deserialize<PillDispenserFrame>(data);
                     await this.writerDB.WriteData(SensorType.PillDispenser, DateTime.Now, Session, clientName, frame);
                     CheckDatabaseErrors();
@@ -2877,6 +2909,7 @@ namespace MimeVo
         private void srvWristbandBytes_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             var pcIndex = ((SensorServer)sender).parentPCindex;
+            var frameBytes = ((SensorServer)sender).FrameWristbandBytes;
             var srvIndex = ((SensorServer)sender).Index;
             var clientName = clientPCs[pcIndex].Name;
 
@@ -2885,7 +2918,7 @@ namespace MimeVo
             {
                 Task.Run(() =>
                 {
-                    var data = this.clientPCs[pcIndex].Servers[srvIndex].FrameWristbandBytes;
+                    var data = frameBytes;
                     this.writerFile[(Int32)SensorType.Wristband].WriteData(data);
                     CheckFileErrors(SensorType.Wristband);
                 });
@@ -2899,7 +2932,7 @@ namespace MimeVo
             {
                 Task.Run(async () =>
                 {
-                    var data = this.clientPCs[pcIndex].Servers[srvIndex].FrameWristbandBytes;
+                    var data = frameBytes;
                     var frame = Serialization.Deserialize<WristbandFrame>(data);
                     await this.writerDB.WriteData(SensorType.Wristband, DateTime.Now, Session, clientName, frame);
                     CheckDatabaseErrors();
@@ -2933,6 +2966,7 @@ namespace MimeVo
         private void srvVoiceTrackerBytes_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             var pcIndex = ((SensorServer)sender).parentPCindex;
+            var frameBytes = ((SensorServer)sender).FrameVoiceTrackerBytes;
             var srvIndex = ((SensorServer)sender).Index;
             var clientName = clientPCs[pcIndex].Name;
 
@@ -2941,7 +2975,7 @@ namespace MimeVo
             {
                 Task.Run(() =>
                 {
-                    var data = this.clientPCs[pcIndex].Servers[srvIndex].FrameVoiceTrackerBytes;
+                    var data = frameBytes;
                     this.writerFile[(Int32)SensorType.VoiceTracker].WriteData(data);
                     CheckFileErrors(SensorType.VoiceTracker);
                 });
@@ -2950,7 +2984,7 @@ namespace MimeVo
             {
                 Task.Run(async () =>
                 {
-                    var data = this.clientPCs[pcIndex].Servers[srvIndex].FrameVoiceTrackerBytes;
+                    var data = frameBytes;
                     var frame = Serialization.Deserialize<VoiceTrackerFrame>(data);
                     await this.writerDB.WriteData(SensorType.VoiceTracker, DateTime.Now, Session, clientName, frame);
                     CheckDatabaseErrors();

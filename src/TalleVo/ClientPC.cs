@@ -79,6 +79,7 @@ namespace TalleVo
                {
                    IPEndPoint EPhost = new IPEndPoint(IP, 7001); //connection port
 
+                   s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp); //a closed socket cannot connect again
                    s.Connect(EPhost); //connection wait
                    netStream = new NetworkStream(s);
 

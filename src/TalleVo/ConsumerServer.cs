@@ -42,7 +42,7 @@ namespace TalleVo
                 IPEndPoint EPhost = new IPEndPoint(IP, port);
                 s.Connect(EPhost);
 
-                netStream = new NetworkStream(s);
+                netStream = new NetworkStream(s, true); //closing the stream closes the socket
 
                 Task.Run(() => TransmitBytes());
             }
@@ -50,6 +50,7 @@ namespace TalleVo
             {
                 OnPropertyChanged("error,init," + serverID + "," + e.Message );
                 Console.WriteLine("ConsumerServer: " + e.Message);
+                s.Close();
             }
         }
 
@@ -87,16 +88,15 @@ namespace TalleVo
                             receivedMessage = reader.ReadByte();
                         }
                         
-
-                        while (!transmit)//data not ready
-                        {
-                            System.Threading.Thread.Sleep(1);
-                        }
-
-                        transmit = false;
                         switch (receivedMessage)
                         {
-                            case 250:
+                            case 250: //only a frame request waits for the next frame
+                                while (!transmit)//data not ready
+                                {
+                                    System.Threading.Thread.Sleep(1);
+                                }
+
+                                transmit = false;
                                 var copiedFrame = Serialization.DeepCopy(data);
                                 byte[] sizeByte = System.BitConverter.GetBytes(copiedFrame.Length);
 

@@ -175,7 +175,7 @@ namespace TalleVo
                 s.Connect(EPhost);
                 Index = anIndex;
 
-                netStream = new NetworkStream(s);
+                netStream = new NetworkStream(s, true); //closing the stream closes the socket
                 InitializeSensor(sensorIndex, selection);
 
                 Task.Factory.StartNew(() => AcquireFrame(), TaskCreationOptions.LongRunning); //a thread of its own: the loop waits on the network
@@ -183,6 +183,8 @@ namespace TalleVo
             catch (SocketException e)
             {
                 System.Console.WriteLine("SensorServer: " + e.Message);
+                errorLog.Add(e);
+                HasClosed = true;
             }
         }
 
@@ -268,7 +270,7 @@ namespace TalleVo
 
             using (BinaryReader reader = new BinaryReader(netStream))
             {
-                while (isAlive)
+                while (isAlive && !task[0].IsFaulted) //a failed frame read ends the acquisition
                 {
                     try
                     {
@@ -343,11 +345,15 @@ namespace TalleVo
                                     }
                                 });
                             }
+                            else
+                            {
+                                msgSent = false; //no frame this time: ask again
+                            }
                         }
                     }
                     catch (Exception e)
                     {
-                        if (e is EndOfStreamException)
+                        if (e is IOException) //the connection ended or failed
                         {
                             isAlive = false;
                         }
@@ -356,11 +362,15 @@ namespace TalleVo
                 }
 
                 //finish acquistion
-                Task.WaitAll(task);
                 try
                 {
+                    Task.WaitAll(task);
                     netStream.WriteByte(222);
                     receivedBytes = reader.ReadBytes(1);
+                }
+                catch (AggregateException e) //the last frame read failed
+                {
+                    errorLog.Add(e.InnerException);
                 }
                 catch (IOException)
                 {

@@ -1043,20 +1043,6 @@ namespace TalleVo
 					}
 				}
 
-
-
-				// Clean streams.
-
-				if (fileOut != null)
-				{
-					fileOut.Close();
-				}
-
-				foreach (string key in vidOut.Keys)
-				{
-					vidOut[key].Close();
-				}
-
 				// Frame IDs are gathered only while writing colour video, so the file exists only
 				// when that stream was exported.
 				if (SelectedSensor == SensorType.Kinect2 && frameIDs.Count > 0)
@@ -1069,6 +1055,20 @@ namespace TalleVo
 				MessageBox.Show("An error occurred while exporting data. Check the ExportErrors.txt for more details.", "Export", MessageBoxButton.OK, MessageBoxImage.Error);
 				errorLog.Add(err);
 			}
+			finally
+			{
+				// Clean streams, after an error too.
+
+				if (fileOut != null)
+				{
+					fileOut.Close();
+				}
+
+				foreach (string key in vidOut.Keys)
+				{
+					vidOut[key].Close();
+				}
+			}
 
 			// Runs after both success and failure so the bar ends full before the re-filter resets
 			// it.
@@ -1076,14 +1076,14 @@ namespace TalleVo
 
 			SetStatusMessage("Exporting done. Re-filtering documents.");
 
-			// Re-running the filter refreshes document counts and sensor IDs, and also re-enables
-			// the window once its own work ends.
-			btnFilter_Click(new object(), new RoutedEventArgs());
-
 			pbar.Value = 0;
 
 			SetStatusMessage("Ready.");
 			this.IsEnabled = true;
+
+			// Re-running the filter refreshes document counts and sensor IDs. It is not awaited, so
+			// it runs last: it disables the window itself and re-enables it once its own work ends.
+			btnFilter_Click(new object(), new RoutedEventArgs());
 		}
 	}
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -99,6 +100,55 @@ namespace TalleVo.Tests
             }
             client.DeleteServers();
             client.Disconnect();
+        }
+
+        /// <summary>A localization server on a port that the test itself answers.</summary>
+        private static async Task<(SensorServer, NetworkStream)> FakeSensorPort()
+        {
+            var listener = new TcpListener(IPAddress.Parse("127.0.0.9"), 0);
+            listener.Start();
+            var accept = listener.AcceptSocketAsync();
+            var server = new SensorServer(IPAddress.Parse("127.0.0.9"), ((IPEndPoint)listener.LocalEndpoint).Port, 0, SensorType.Localization, 0, new KinectSelection());
+            var socket = await accept;
+            listener.Stop();
+            socket.ReceiveTimeout = 10000;
+            var stream = new NetworkStream(socket, true);
+            Assert.Equal(152, stream.ReadByte());
+            Assert.Equal(172, stream.ReadByte());
+            return (server, stream);
+        }
+
+        [Fact]
+        public async Task AnEmptyReplyIsAskedAgain()
+        {
+            var (server, stream) = await FakeSensorPort();
+            var frames = Collect(server);
+            using (stream)
+            {
+                stream.Write(BitConverter.GetBytes(0));
+                Assert.Equal(172, stream.ReadByte());
+                stream.Write(Serialization.PackageMessage(Serialization.Serialize(new LocalizationFrame { SensorID = "L1" })));
+                WaitFor(() => frames.Count == 1, "the frame");
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task AResetConnectionClosesTheServer(bool midFrame)
+        {
+            var (server, stream) = await FakeSensorPort();
+            if (midFrame)
+            {
+                stream.Write(BitConverter.GetBytes(1000));
+                stream.Write(new byte[10]);
+                Thread.Sleep(300);
+            }
+            stream.Socket.LingerState = new LingerOption(true, 0);
+            stream.Socket.Close(); // a reset, not an orderly end
+
+            WaitFor(() => server.HasClosed, "the server to close");
+            Assert.NotNull(server.GetErrors());
         }
 
         [Fact]
