@@ -2542,7 +2542,16 @@ namespace MimeVo
             {
                 if(clientPCs[i] != null)
                 {
-                    clientPCs[i].SendKeepAlive();
+                    // A client PC that went away fails its keep-alive; the error is logged like
+                    // the servers' ones below, and the timer goes on.
+                    try
+                    { clientPCs[i].SendKeepAlive(); }
+                    catch(Exception ex)
+                    {
+                        try
+                        { errorLog.Add(ex); }
+                        catch(Exception) { }
+                    }
                     clients[i].pbCPU.Value = clientPCs[i].ClientCPU;
                     clients[i].lblCPU.Content = clientPCs[i].ClientCPU;
 
