@@ -286,7 +286,7 @@ namespace TalleVo.Tests
                     var frames = client.Servers.Select(Collect).ToArray();
                     WaitFor(() => frames.All(f => f.Count >= 1), "frames on the other ports");
                     var ports = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
-                        .Where(c => c.RemoteEndPoint.Address.Equals(address) && c.RemoteEndPoint.Port != SensorPC.ControlPort)
+                        .Where(c => c.State == TcpState.Established && c.RemoteEndPoint.Address.Equals(address) && c.RemoteEndPoint.Port != SensorPC.ControlPort)
                         .Select(c => c.RemoteEndPoint.Port).ToList();
                     Assert.Equal(2, ports.Distinct().Count());
                     Assert.DoesNotContain(busy, ports);
