@@ -2934,7 +2934,7 @@ namespace MimeVo
             }
             if (askBandPersonIDs.TryGetValue(Tuple.Create(pcIndex, srvIndex), out var ask) && ask)
             {
-                var band = Serialization.Deserialize<WristbandFrame>(this.clientPCs[pcIndex].Servers[srvIndex].FrameWristbandBytes);
+                var band = Serialization.Deserialize<WristbandFrame>(frameBytes);
                 DefineBandPersonRelation(SensorType.Wristband, band.SensorID, pcIndex, srvIndex);
             }
             if (writeDataToDB)
