@@ -25,7 +25,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.VisualBasic;
 using Microsoft.Win32;
-using KinectColorType = SenseLib.Utils.FrameOperations.ColorTypes;
 using Transform = SenseLib.Utils.FrameOperations.Transform;
 using CheckBox = System.Windows.Controls.CheckBox;
 using System.Windows.Controls.Primitives;
@@ -2037,7 +2036,7 @@ namespace MimeVo
             {
                 // Output names follow "<input name>_<SensorID>_<Stream>.avi" and are written at 30
                 // fps.
-                color.Add(new VideoWriter(filename + "_" + frame.SensorID + "_Color.avi", frame.WidthColor, frame.HeightColor, KinectColorType.Color, 30));
+                color.Add(new VideoWriter(filename + "_" + frame.SensorID + "_Color.avi", frame.WidthColor, frame.HeightColor, ColorTypes.Color, 30));
                 // A correspondence list is added in both branches so that its indices stay aligned
                 // with the writer lists.
                 frameCorrespondence.Add(new List<string>());
@@ -2049,7 +2048,7 @@ namespace MimeVo
             }
             if (frame.DepthImage != null)
             {
-                depth.Add(new VideoWriter(filename + "_" + frame.SensorID + "_Depth.avi", frame.WidthGray, frame.HeightGray, KinectColorType.Gray, 30));
+                depth.Add(new VideoWriter(filename + "_" + frame.SensorID + "_Depth.avi", frame.WidthGray, frame.HeightGray, ColorTypes.Gray, 30));
             }
             else
             {
@@ -2057,7 +2056,7 @@ namespace MimeVo
             }
             if (frame.InfraImage != null)
             {
-                infra.Add(new VideoWriter(filename + "_" + frame.SensorID + "_Infrared.avi", frame.WidthGray, frame.HeightGray, KinectColorType.Gray, 30));
+                infra.Add(new VideoWriter(filename + "_" + frame.SensorID + "_Infrared.avi", frame.WidthGray, frame.HeightGray, ColorTypes.Gray, 30));
             }
             else
             {
@@ -2065,7 +2064,7 @@ namespace MimeVo
             }
             if (frame.BodyImage != null)
             {
-                body.Add(new VideoWriter(filename + "_" + frame.SensorID + "_Body.avi", frame.WidthGray, frame.HeightGray, KinectColorType.GrayRange, 30));
+                body.Add(new VideoWriter(filename + "_" + frame.SensorID + "_Body.avi", frame.WidthGray, frame.HeightGray, ColorTypes.GrayRange, 30));
             }
             else
             {
@@ -2194,8 +2193,8 @@ namespace MimeVo
                                         // The color stream gets the skeleton drawn on it, is
                                         // mirrored left to right, and gets a "Person" text label
                                         // before it is written.
-                                        frame.ColorImage = Transform.SkeletonToColor(frame, KinectColorType.Color, true, 3);
-                                        frame.ColorImage = Transform.FlipLR(frame.ColorImage, frame.WidthColor, frame.HeightColor, KinectColorType.Color);
+                                        frame.ColorImage = Transform.SkeletonToColor(frame, ColorTypes.Color, true, 3);
+                                        frame.ColorImage = Transform.FlipLR(frame.ColorImage, frame.WidthColor, frame.HeightColor, ColorTypes.Color);
                                         frame.ColorImage = Transform.TextToColor(frame.ColorImage, frame, "Person ", true, 0.5, false);
                                         // The timestamp is saved as UTC with milliseconds.
                                         // btnUpdateDB_Click parses this exact format back from the
@@ -2211,7 +2210,7 @@ namespace MimeVo
                                 {
                                     tasks.Add(Task.Run(() =>
                                     {
-                                        frame.DepthImage = Transform.FlipLR(frame.DepthImage, frame.WidthGray, frame.HeightGray, KinectColorType.Gray);
+                                        frame.DepthImage = Transform.FlipLR(frame.DepthImage, frame.WidthGray, frame.HeightGray, ColorTypes.Gray);
                                         videoWriterDepth[indexWriter].WriteFrame(frame.DepthImage);
                                     }));
                                 }
@@ -2219,7 +2218,7 @@ namespace MimeVo
                                 {
                                     tasks.Add(Task.Run(() =>
                                     {
-                                        frame.InfraImage = Transform.FlipLR(frame.InfraImage, frame.WidthGray, frame.HeightGray, KinectColorType.Gray);
+                                        frame.InfraImage = Transform.FlipLR(frame.InfraImage, frame.WidthGray, frame.HeightGray, ColorTypes.Gray);
                                         // Gamma 0.6 is applied to the infrared stream only.
                                         frame.InfraImage = Transform.GammaCorrection(frame.InfraImage, frame.WidthGray, frame.HeightGray, 0.6);
                                         videoWriterInfra[indexWriter].WriteFrame(frame.InfraImage);
@@ -2229,7 +2228,7 @@ namespace MimeVo
                                 {
                                     tasks.Add(Task.Run(() =>
                                     {
-                                        frame.BodyImage = Transform.FlipLR(frame.BodyImage, frame.WidthGray, frame.HeightGray, KinectColorType.GrayRange);
+                                        frame.BodyImage = Transform.FlipLR(frame.BodyImage, frame.WidthGray, frame.HeightGray, ColorTypes.GrayRange);
                                         videoWriterBody[indexWriter].WriteFrame(frame.BodyImage);
                                     }));
                                 }

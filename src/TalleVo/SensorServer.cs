@@ -233,26 +233,26 @@ namespace TalleVo
         {
             switch (this.sensorType)
             {
-                case SensorType.KINECT:
+                case SensorType.Kinect:
                     selection = (KinectSelection)selection;
                     byte[] SENSORbyteTYPE = Serialization.Serialize(selection);
                     this.netStream.WriteByte(151);
                     SENSORbyteTYPE = Serialization.PackageMessage(SENSORbyteTYPE);
                     this.netStream.Write(SENSORbyteTYPE, 0, SENSORbyteTYPE.Length);
                     break;
-                case SensorType.LOCALIZATION:
+                case SensorType.Localization:
                     this.netStream.WriteByte(152);
                     break;
-                case SensorType.SLEEP:
+                case SensorType.SleepSensor:
                     this.netStream.WriteByte(153);
                     break;
-                case SensorType.PILLDISPENSER:
+                case SensorType.PillDispenser:
                     this.netStream.WriteByte(154);
                     break;
-                case SensorType.WRISTBAND:
+                case SensorType.Wristband:
                     this.netStream.WriteByte(155);
                     break;
-                case SensorType.VOICETRACKER:
+                case SensorType.VoiceTracker:
                     this.netStream.WriteByte(156);
                     break;
             }
@@ -288,22 +288,22 @@ namespace TalleVo
                         {
                             switch (sensorType)
                             {
-                                case SensorType.KINECT:
+                                case SensorType.Kinect:
                                     netStream.WriteByte(171);
                                     break;
-                                case SensorType.LOCALIZATION:
+                                case SensorType.Localization:
                                     netStream.WriteByte(172);
                                     break;
-                                case SensorType.SLEEP:
+                                case SensorType.SleepSensor:
                                     netStream.WriteByte(173);
                                     break;
-                                case SensorType.PILLDISPENSER:
+                                case SensorType.PillDispenser:
                                     netStream.WriteByte(174);
                                     break;
-                                case SensorType.WRISTBAND:
+                                case SensorType.Wristband:
                                     netStream.WriteByte(175);
                                     break;
-                                case SensorType.VOICETRACKER:
+                                case SensorType.VoiceTracker:
                                     netStream.WriteByte(176);
                                     break;
                             }
@@ -324,22 +324,22 @@ namespace TalleVo
 
                                     switch (sensorType)
                                     {
-                                        case SensorType.KINECT:
+                                        case SensorType.Kinect:
                                             FrameKinectBytes = receivedBytes;
                                             break;
-                                        case SensorType.LOCALIZATION:
+                                        case SensorType.Localization:
                                             FrameLocalizationBytes = receivedBytes;
                                             break;
-                                        case SensorType.SLEEP:
+                                        case SensorType.SleepSensor:
                                             FrameSleepSensorBytes = receivedBytes;
                                             break;
-                                        case SensorType.PILLDISPENSER:
+                                        case SensorType.PillDispenser:
                                             FramePillDispenserBytes = receivedBytes;
                                             break;
-                                        case SensorType.WRISTBAND:
+                                        case SensorType.Wristband:
                                             FrameWristbandBytes = receivedBytes;
                                             break;
-                                        case SensorType.VOICETRACKER:
+                                        case SensorType.VoiceTracker:
                                             FrameVoiceTrackerBytes = receivedBytes;
                                             break;
                                     }

@@ -684,7 +684,7 @@ namespace TalleVo
 					return;
 				}
 
-				if (SelectedSensor == SensorType.Kinect2)
+				if (SelectedSensor == SensorType.Kinect)
 				{
 					// Sizes come only from the first document; later DecompressImage calls may
 					// update them through the ref arguments.
@@ -729,33 +729,33 @@ namespace TalleVo
 
 				if (exportRGB == true)
 				{
-					if (SelectedSensor == SensorType.Kinect2)
+					if (SelectedSensor == SensorType.Kinect)
 					{
 						// A writer is opened only for streams present in the first document; a
 						// stream missing there is never exported as video even if later documents
 						// carry it.
 						if (bson["ColorImage"] != BsonNull.Value)
 						{
-							vidOut.Add("ColorKinect", new VideoWriter(tbxDirectory.Text + "Kinect " + sensorName + " Color.avi", colorWidth, colorHeight, ColorTypes.Bgra, 30));
+							vidOut.Add("ColorKinect", new VideoWriter(tbxDirectory.Text + "Kinect " + sensorName + " Color.avi", colorWidth, colorHeight, ColorTypes.Color, 30));
 						}
 
 						if (bson["DepthImage"] != BsonNull.Value)
 						{
-							vidOut.Add("DepthKinect", new VideoWriter(tbxDirectory.Text + "Kinect " + sensorName + " Depth.avi", grayWidth, grayHeight, ColorTypes.Gray16, 30));
+							vidOut.Add("DepthKinect", new VideoWriter(tbxDirectory.Text + "Kinect " + sensorName + " Depth.avi", grayWidth, grayHeight, ColorTypes.Gray, 30));
 						}
 
 						if (bson["InfraImage"] != BsonNull.Value)
 						{
-							vidOut.Add("InfraKinect", new VideoWriter(tbxDirectory.Text + "Kinect " + sensorName + " Infrared.avi", grayWidth, grayHeight, ColorTypes.Gray16, 30));
+							vidOut.Add("InfraKinect", new VideoWriter(tbxDirectory.Text + "Kinect " + sensorName + " Infrared.avi", grayWidth, grayHeight, ColorTypes.Gray, 30));
 						}
 
 						if (bson["BodyImage"] != BsonNull.Value)
 						{
-							vidOut.Add("BodyKinect", new VideoWriter(tbxDirectory.Text + "Kinect " + sensorName + " Body.avi", grayWidth, grayHeight, ColorTypes.Gray8, 30));
+							vidOut.Add("BodyKinect", new VideoWriter(tbxDirectory.Text + "Kinect " + sensorName + " Body.avi", grayWidth, grayHeight, ColorTypes.GrayRange, 30));
 						}
 					}
 
-					// Sensors other than Kinect2 open no writer, so video export stops here for
+					// Sensors other than Kinect open no writer, so video export stops here for
 					// them.
 					if (vidOut.Count == 0)
 					{
@@ -802,13 +802,13 @@ namespace TalleVo
 						if (temp != BsonNull.Value)
 						{
 							data = temp.AsByteArray;
-							data = Decompress.DecompressImage(data, ref colorWidth, ref colorHeight, ColorTypes.Bgra);
+							data = Decompress.DecompressImage(data, ref colorWidth, ref colorHeight, ColorTypes.Color);
 
 							kinFrame.ColorImage = data;
 							kinFrame.BodyFrame = reader.ExtractBodyFrame(bson);
 
-							data = Transform.SkeletonToColor(kinFrame, ColorTypes.Bgra, true, 2);		// Overlay person's skeleton, if present.
-							data = Transform.FlipLR(data, colorWidth, colorHeight, ColorTypes.Bgra);
+							data = Transform.SkeletonToColor(kinFrame, ColorTypes.Color, true, 2);		// Overlay person's skeleton, if present.
+							data = Transform.FlipLR(data, colorWidth, colorHeight, ColorTypes.Color);
 							data = Transform.TextToColor(data, kinFrame, "Person ", true, 0.5, false);	// Overlay person's tracking ID.
 
 							vidOut["ColorKinect"].WriteFrame(data, bson["_id"].ToUniversalTime().AddHours(delta).ToString("yyyy-MM-dd HH:mm:ss:fff") + " - frame: " + docsCounter.ToString());
@@ -823,13 +823,13 @@ namespace TalleVo
 						if (temp != BsonNull.Value)
 						{
 							data = temp.AsByteArray;
-							data = Decompress.DecompressImage(data, ref grayWidth, ref grayHeight, ColorTypes.Gray16);
+							data = Decompress.DecompressImage(data, ref grayWidth, ref grayHeight, ColorTypes.Gray);
 
 							kinFrame.DepthImage = data;
 							kinFrame.BodyFrame = reader.ExtractBodyFrame(bson);
 
-							data = Transform.SkeletonToGray(data, kinFrame, ColorTypes.Gray16, true, 2);	// Overlay person's skeleton, if present.
-							data = Transform.FlipLR(data, grayWidth, grayHeight, ColorTypes.Gray16);
+							data = Transform.SkeletonToGray(data, kinFrame, ColorTypes.Gray, true, 2);	// Overlay person's skeleton, if present.
+							data = Transform.FlipLR(data, grayWidth, grayHeight, ColorTypes.Gray);
 							data = Transform.TextToGray(data, kinFrame, "Person ", true, 0.5, false);		// Overlay person's tracking ID.
 
 							vidOut["DepthKinect"].WriteFrame(data, bson["_id"].ToUniversalTime().AddHours(delta).ToString("yyyy-MM-dd HH:mm:ss:fff") + " - frame: " + docsCounter.ToString());
@@ -843,8 +843,8 @@ namespace TalleVo
 						if (temp != BsonNull.Value)
 						{
 							data = temp.AsByteArray;
-							data = Decompress.DecompressImage(data, ref grayWidth, ref grayHeight, ColorTypes.Gray16);
-							data = Transform.FlipLR(data, grayWidth, grayHeight, ColorTypes.Gray16);
+							data = Decompress.DecompressImage(data, ref grayWidth, ref grayHeight, ColorTypes.Gray);
+							data = Transform.FlipLR(data, grayWidth, grayHeight, ColorTypes.Gray);
 
 							if (useGammaCorrection == true)
 							{
@@ -862,8 +862,8 @@ namespace TalleVo
 						if (temp != BsonNull.Value)
 						{
 							data = temp.AsByteArray;
-							data = Decompress.DecompressImage(data, ref grayWidth, ref grayHeight, ColorTypes.Gray8);
-							data = Transform.FlipLR(data, grayWidth, grayHeight, ColorTypes.Gray8);
+							data = Decompress.DecompressImage(data, ref grayWidth, ref grayHeight, ColorTypes.GrayRange);
+							data = Transform.FlipLR(data, grayWidth, grayHeight, ColorTypes.GrayRange);
 
 							vidOut["BodyKinect"].WriteFrame(data, null);					// No text in the images.
 						}
@@ -877,15 +877,15 @@ namespace TalleVo
 					{
 						string fileName = bson["_id"].ToUniversalTime().AddHours(delta).ToString("yyyy-MM-dd HH.mm.ss.fff");
 
-						if (SelectedSensor == SensorType.Kinect2)
+						if (SelectedSensor == SensorType.Kinect)
 						{
 							BsonValue temp = bson["ColorImage"];
 
 							if (temp != BsonNull.Value)
 							{
 								data = temp.AsByteArray;
-								data = Decompress.DecompressImage(data, ref colorWidth, ref colorHeight, ColorTypes.Bgra);
-								data = Transform.FlipLR(data, colorWidth, colorHeight, ColorTypes.Bgra);
+								data = Decompress.DecompressImage(data, ref colorWidth, ref colorHeight, ColorTypes.Color);
+								data = Transform.FlipLR(data, colorWidth, colorHeight, ColorTypes.Color);
 
 								if (useJPEG == false)
 								{
@@ -902,8 +902,8 @@ namespace TalleVo
 							if (temp != BsonNull.Value)
 							{
 								data = temp.AsByteArray;
-								data = Decompress.DecompressImage(data, ref grayWidth, ref grayHeight, ColorTypes.Gray16);
-								data = Transform.FlipLR(data, grayWidth, grayHeight, ColorTypes.Gray16);
+								data = Decompress.DecompressImage(data, ref grayWidth, ref grayHeight, ColorTypes.Gray);
+								data = Transform.FlipLR(data, grayWidth, grayHeight, ColorTypes.Gray);
 
 								if (useGammaCorrection == true)
 								{
@@ -918,8 +918,8 @@ namespace TalleVo
 							if (temp != BsonNull.Value)
 							{
 								data = temp.AsByteArray;
-								data = Decompress.DecompressImage(data, ref grayWidth, ref grayHeight, ColorTypes.Gray16);
-								data = Transform.FlipLR(data, grayWidth, grayHeight, ColorTypes.Gray16);
+								data = Decompress.DecompressImage(data, ref grayWidth, ref grayHeight, ColorTypes.Gray);
+								data = Transform.FlipLR(data, grayWidth, grayHeight, ColorTypes.Gray);
 
 								if (useGammaCorrection == true)
 								{
@@ -934,8 +934,8 @@ namespace TalleVo
 							if (temp != BsonNull.Value)
 							{
 								data = temp.AsByteArray;
-								data = Decompress.DecompressImage(data, ref grayWidth, ref grayHeight, ColorTypes.Gray8);
-								data = Transform.FlipLR(data, grayWidth, grayHeight, ColorTypes.Gray8);
+								data = Decompress.DecompressImage(data, ref grayWidth, ref grayHeight, ColorTypes.GrayRange);
+								data = Transform.FlipLR(data, grayWidth, grayHeight, ColorTypes.GrayRange);
 
 								if (useJPEG == false)
 								{
@@ -961,7 +961,7 @@ namespace TalleVo
 						// document.
 						bson["_id"] = bson["_id"].ToUniversalTime().AddHours(delta);
 
-						if (SelectedSensor == SensorType.Kinect2)
+						if (SelectedSensor == SensorType.Kinect)
 						{
 							// Image blobs are nulled so the JSON line holds only metadata; the
 							// sizes written back are the ones last set by DecompressImage, which
@@ -1045,7 +1045,7 @@ namespace TalleVo
 
 				// Frame IDs are gathered only while writing colour video, so the file exists only
 				// when that stream was exported.
-				if (SelectedSensor == SensorType.Kinect2 && frameIDs.Count > 0)
+				if (SelectedSensor == SensorType.Kinect && frameIDs.Count > 0)
 				{
 					File.WriteAllLines(tbxDirectory.Text + "Kinect " + sensorName + " FrameIDs.txt", frameIDs.ToArray());
 				}

@@ -8,11 +8,10 @@ using SenseLib.DataFrames.Kinect;
 
 namespace SenseLib.Utils.FrameOperations
 {
-    /// <summary>Color/Bgra = Bgra32, Gray/Gray16 = 16-bit, GrayRange/Gray8 = 8-bit body index.</summary>
+    /// <summary>Color = Bgra32, Gray = 16-bit, GrayRange = 8-bit body index.</summary>
     public enum ColorTypes
     {
-        Color, Gray, GrayRange,
-        Bgra = Color, Gray16 = Gray, Gray8 = GrayRange
+        Color, Gray, GrayRange
     }
 
     public static class Decompress

@@ -11,16 +11,14 @@ namespace SenseLib.Utils
 {
     public enum SensorType
     {
-        Kinect, Localization, SleepSensor, PillDispenser, Wristband, VoiceTracker,
-        KINECT = Kinect, LOCALIZATION = Localization, SLEEP = SleepSensor, PILLDISPENSER = PillDispenser,
-        WRISTBAND = Wristband, VOICETRACKER = VoiceTracker, Kinect2 = Kinect
+        Kinect, Localization, SleepSensor, PillDispenser, Wristband, VoiceTracker
     }
 
     public static class SensorUtils
     {
         public static int EnumSensors()
         {
-            return Enum.GetValues<SensorType>().Distinct().Count();
+            return Enum.GetValues<SensorType>().Length;
         }
 
         public static Dictionary<SensorType, int> SensorDictionary(int value)
