@@ -229,7 +229,7 @@ namespace MimeVo
             perfCPU = new PerformanceCounter("Processor", "% Processor Time", "_Total");
             // The "Process" counter instance is the process name. The value it reports counts
             // every core, so FpsTimer_Tick divides it by the processor count.
-            perfCPUServer = new PerformanceCounter("Process", "% Processor Time", Process.GetProcessById(Process.GetCurrentProcess().Id).ProcessName);
+            perfCPUServer = new PerformanceCounter("Process", "% Processor Time", Process.GetCurrentProcess().ProcessName);
             perfDisk = new PerformanceCounter("PhysicalDisk", "% Disk Time", "_Total");
             fpsTimer = new DispatcherTimer(DispatcherPriority.Render);
             fpsTimer.Interval = TimeSpan.FromMilliseconds(1000.0);
@@ -460,7 +460,7 @@ namespace MimeVo
                 lines.Add("TimeBasedAcquisitionRestart: " + TimeBasedAcquisitionRestart.Hour.ToString() + ":" + TimeBasedAcquisitionRestart.Minute.ToString());
             }
 
-            for (var i = 0; i < 2; i++)
+            for (var i = 0; i < maxPCs; i++)
             {
                 lines.Add("Client_" + i.ToString() + "_Checked: " + clients[i].ClientIsEnabled.ToString());
                 lines.Add("Client_" + i.ToString() + "_Name: " + clients[i].ClientName);
@@ -565,7 +565,7 @@ namespace MimeVo
                     // Every line is tested once for each client slot, because the client keys
                     // embed the index. Global keys therefore match on both passes and are applied
                     // twice with the same value.
-                    for (var i = 0; i < 2; i++)
+                    for (var i = 0; i < maxPCs; i++)
                     {
                         if (line.StartsWith("Session: "))
                         {
@@ -1169,7 +1169,7 @@ namespace MimeVo
             {
                 this.appState = ApplicationState.BeginConnection;
             }
-            for (var i = 0; i < 2; i++)
+            for (var i = 0; i < maxPCs; i++)
             {
                 // Check if this client is enabled
                 if(clients[i].ClientIsEnabled)
@@ -1419,7 +1419,7 @@ namespace MimeVo
                     }
                 };
                 AutoStartOK[0] = true;
-                for (var i = 0; i < 2; i++)
+                for (var i = 0; i < maxPCs; i++)
                 {
                     for (var j = 0; j < SensorUtils.EnumSensors(); j++)
                     {
@@ -1474,14 +1474,14 @@ namespace MimeVo
             };
             // [client][sensor type] parameter dictionaries. These are only created for clients
             // that have at least one selected sensor.
-            var parameters = new Dictionary<String, String>[2][];
+            var parameters = new Dictionary<String, String>[maxPCs][];
             parameters[0] = new Dictionary<String, String>[SensorUtils.EnumSensors()];
             parameters[1] = new Dictionary<String, String>[SensorUtils.EnumSensors()];
 
             // KinectSelection is indexed per client. The stream flags are set only for clients
             // whose Kinect is selected.
-            var kinectOptions = new KinectSelection[2];
-            var serverCounter = new Int32[2];
+            var kinectOptions = new KinectSelection[maxPCs];
+            var serverCounter = new Int32[maxPCs];
             var totalCounter = 0;
 
             AutoStartOK[1] = false;
@@ -1490,7 +1490,7 @@ namespace MimeVo
                 this.appState = ApplicationState.BeginAcquisition;
             }
             this.IsEnabled = false;
-            for (var i = 0; i < 2; i++)
+            for (var i = 0; i < maxPCs; i++)
             {
                 if(clientPCs[i] != null)
                 {
@@ -1676,7 +1676,7 @@ namespace MimeVo
                 }
             }
 
-            for(var i = 0; i < 2; i++)
+            for(var i = 0; i < maxPCs; i++)
             {
                 if(clientPCs[i] != null && totalCounter > 0)
                 {
@@ -1726,7 +1726,7 @@ namespace MimeVo
                 btnBeginSaveToFile.IsEnabled = true;
                 btnBeginSaveToDB.IsEnabled = true;
                 menuBandPersonIDs.IsEnabled = true;
-                for (var i = 0; i < 2; i++)
+                for (var i = 0; i < maxPCs; i++)
                 {
                     // Enabling or disabling a client during acquisition would desynchronise
                     // clientPCs from the UI, so the client checkboxes are locked.
@@ -1761,7 +1761,7 @@ namespace MimeVo
             {
                 // Stop is disabled while paused, so the only way on from Paused is through Resume.
                 btnStopAcquisition.IsEnabled = false;
-                for (var i = 0; i < 2; i++)
+                for (var i = 0; i < maxPCs; i++)
                 {
                     if (clientPCs[i] != null)
                     {
@@ -1786,7 +1786,7 @@ namespace MimeVo
             }
             else
             {
-                for (var i = 0; i < 2; i++)
+                for (var i = 0; i < maxPCs; i++)
                 {
                     // On resume, a changed session text takes effect, so the data recorded after
                     // the pause is tagged with the new session.
@@ -1829,7 +1829,7 @@ namespace MimeVo
             SetStatusMessage("Stopping Acquisition...", false);
             fpsTimer.Stop();
             ClientUI[] clients = { UIclient1, UIclient2 };
-            for (var i = 0; i < 2; i++)
+            for (var i = 0; i < maxPCs; i++)
             {
                 if (clientPCs[i] != null)
                 {
@@ -2537,7 +2537,7 @@ namespace MimeVo
                 imgDisk.Source = null;
             }
 
-            for (var i = 0; i < 2; i++)
+            for (var i = 0; i < maxPCs; i++)
             {
                 if(clientPCs[i] != null)
                 {
