@@ -2686,8 +2686,7 @@ namespace MimeVo
             {
                 Task.Run(async () =>
                 {
-                    var data = frameBytes;
-                    var frame = Serialization.Deserialize<KinectFrame>(data);
+                    var frame = Serialization.Deserialize<KinectFrame>(frameBytes);
                     // The database record uses the corrected Kinect timestamp. The other sensor
                     // types use the server's receive time instead.
                     await this.writerDB.WriteData(SensorType.Kinect, frame.Timestamp.Add(clientPCs[pcIndex].TimeDifference), Session, clientName, frame);
@@ -2769,8 +2768,7 @@ namespace MimeVo
             {
                 Task.Run(() =>
                 {
-                    var data = frameBytes;
-                    this.writerFile[(Int32)SensorType.Localization].WriteData(data);
+                    this.writerFile[(Int32)SensorType.Localization].WriteData(frameBytes);
                     CheckFileErrors(SensorType.Localization);
                 });
             }
@@ -2778,8 +2776,7 @@ namespace MimeVo
             {
                 Task.Run(async () =>
                 {
-                    var data = frameBytes;
-                    var frame = Serialization.Deserialize<LocalizationFrame>(data);
+                    var frame = Serialization.Deserialize<LocalizationFrame>(frameBytes);
                     await this.writerDB.WriteData(SensorType.Localization, DateTime.Now, Session, clientName, frame);
                     CheckDatabaseErrors();
                 });
@@ -2822,8 +2819,7 @@ namespace MimeVo
             {
                 Task.Run(() =>
                 {
-                    var data = frameBytes;
-                    this.writerFile[(Int32)SensorType.SleepSensor].WriteData(data);
+                    this.writerFile[(Int32)SensorType.SleepSensor].WriteData(frameBytes);
                     CheckFileErrors(SensorType.SleepSensor);
                 });
             }
@@ -2831,8 +2827,7 @@ namespace MimeVo
             {
                 Task.Run(async () =>
                 {
-                    var data = frameBytes;
-                    var frame = Serialization.Deserialize<SleepSensorFrame>(data);
+                    var frame = Serialization.Deserialize<SleepSensorFrame>(frameBytes);
                     await this.writerDB.WriteData(SensorType.SleepSensor, DateTime.Now, Session, clientName, frame);
                     CheckDatabaseErrors();
                 });
@@ -2874,8 +2869,7 @@ namespace MimeVo
             {
                 Task.Run(() =>
                 {
-                    var data = frameBytes;
-                    this.writerFile[(Int32)SensorType.PillDispenser].WriteData(data);
+                    this.writerFile[(Int32)SensorType.PillDispenser].WriteData(frameBytes);
                     CheckFileErrors(SensorType.PillDispenser);
                 });
             }
@@ -2883,8 +2877,7 @@ namespace MimeVo
             {
                 Task.Run(async () =>
                 {
-                    var data = frameBytes;
-                    var frame = Serialization.Deserialize<PillDispenserFrame>(data);
+                    var frame = Serialization.Deserialize<PillDispenserFrame>(frameBytes);
                     await this.writerDB.WriteData(SensorType.PillDispenser, DateTime.Now, Session, clientName, frame);
                     CheckDatabaseErrors();
                 });
@@ -2926,8 +2919,7 @@ namespace MimeVo
             {
                 Task.Run(() =>
                 {
-                    var data = frameBytes;
-                    this.writerFile[(Int32)SensorType.Wristband].WriteData(data);
+                    this.writerFile[(Int32)SensorType.Wristband].WriteData(frameBytes);
                     CheckFileErrors(SensorType.Wristband);
                 });
             }
@@ -2940,8 +2932,7 @@ namespace MimeVo
             {
                 Task.Run(async () =>
                 {
-                    var data = frameBytes;
-                    var frame = Serialization.Deserialize<WristbandFrame>(data);
+                    var frame = Serialization.Deserialize<WristbandFrame>(frameBytes);
                     await this.writerDB.WriteData(SensorType.Wristband, DateTime.Now, Session, clientName, frame);
                     CheckDatabaseErrors();
                 });
@@ -2983,8 +2974,7 @@ namespace MimeVo
             {
                 Task.Run(() =>
                 {
-                    var data = frameBytes;
-                    this.writerFile[(Int32)SensorType.VoiceTracker].WriteData(data);
+                    this.writerFile[(Int32)SensorType.VoiceTracker].WriteData(frameBytes);
                     CheckFileErrors(SensorType.VoiceTracker);
                 });
             }
@@ -2992,8 +2982,7 @@ namespace MimeVo
             {
                 Task.Run(async () =>
                 {
-                    var data = frameBytes;
-                    var frame = Serialization.Deserialize<VoiceTrackerFrame>(data);
+                    var frame = Serialization.Deserialize<VoiceTrackerFrame>(frameBytes);
                     await this.writerDB.WriteData(SensorType.VoiceTracker, DateTime.Now, Session, clientName, frame);
                     CheckDatabaseErrors();
                 });
