@@ -694,11 +694,11 @@ namespace TalleVo
 					grayHeight		= bson["HeightGray"].ToInt32();
 				}
 
-				exportRGB			= (cbxVideo.IsChecked == true) ? true : false;
-				exportImages		= (cbxImage.IsChecked == true) ? true : false;
-				exportText			= (cbxText.IsChecked == true) ? true : false;
-				useGammaCorrection	= (cbxGamma.IsEnabled == true && cbxGamma.IsChecked == true) ? true : false;
-				useJPEG				= (cbxPNG.IsChecked == true) ? false : true;
+				exportRGB			= cbxVideo.IsChecked == true;
+				exportImages		= cbxImage.IsChecked == true;
+				exportText			= cbxText.IsChecked == true;
+				useGammaCorrection	= cbxGamma.IsEnabled == true && cbxGamma.IsChecked == true;
+				useJPEG				= cbxPNG.IsChecked != true;
 
 				if (cbxAdjustTime.IsChecked == true && comboTime.SelectedIndex > -1)
 				{
