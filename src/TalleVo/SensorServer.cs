@@ -234,11 +234,10 @@ namespace TalleVo
             switch (this.sensorType)
             {
                 case SensorType.Kinect:
-                    selection = (KinectSelection)selection;
-                    byte[] SENSORbyteTYPE = Serialization.Serialize(selection);
+                    byte[] selectionBytes = Serialization.Serialize(selection);
                     this.netStream.WriteByte(151);
-                    SENSORbyteTYPE = Serialization.PackageMessage(SENSORbyteTYPE);
-                    this.netStream.Write(SENSORbyteTYPE, 0, SENSORbyteTYPE.Length);
+                    selectionBytes = Serialization.PackageMessage(selectionBytes);
+                    this.netStream.Write(selectionBytes, 0, selectionBytes.Length);
                     break;
                 case SensorType.Localization:
                     this.netStream.WriteByte(152);
