@@ -223,36 +223,36 @@ namespace TalleVo
             int index = 0;
             for(int sensorType = 0; sensorType < SensorUtils.EnumSensors(); sensorType++)
             {
-                int[] aux = ConnectionInfo.GetRandomPort(3 * devices[(SensorType)sensorType], 1024, 65535); //get random ports for each type because some ports might be busy
+                int[] randomPorts = ConnectionInfo.GetRandomPort(3 * devices[(SensorType)sensorType], 1024, 65535); //get random ports for each type because some ports might be busy
 
                 for (int i = 0 ; i < devices[(SensorType)sensorType] ; i++)
                 { 
                     //Get server port
-                    int Port = port + index;
-                    int id = 0;
-                    while(connections.Contains(Port)) //busy port
+                    int serverPort = port + index;
+                    int randomIndex = 0;
+                    while(connections.Contains(serverPort)) //busy port
                     {
-                        if (id < aux.Length)
+                        if (randomIndex < randomPorts.Length)
                         {
-                            Port = aux[id];
+                            serverPort = randomPorts[randomIndex];
                         }
                         else //no ports available
                         {
-                            Port = -1;
+                            serverPort = -1;
                         }
 
-                        id++;
+                        randomIndex++;
                     }
 
-                    if (Port == -1) //uh oh
+                    if (serverPort == -1) //uh oh
                     {
                         break;
                     }
-                    connections.Add(Port);
+                    connections.Add(serverPort);
 
                     //Sends Port (int), as Sensor type (int), as Children (int) and parameters (Dictionary)
                     netStream.WriteByte(4);
-                    netStream.Write(BitConverter.GetBytes(Port), 0, 4);
+                    netStream.Write(BitConverter.GetBytes(serverPort), 0, 4);
                     netStream.Write(BitConverter.GetBytes(sensorType), 0, 4);
 
                     byte[] param = Serialization.Serialize(parameters);
@@ -265,11 +265,11 @@ namespace TalleVo
 
                     if (receivedByte == 4)
                     {
-                        Servers[index] = new SensorServer(this.IP, Port, index, (SensorType)sensorType, i, selection); //remember client IP and create server
+                        Servers[index] = new SensorServer(this.IP, serverPort, index, (SensorType)sensorType, i, selection); //remember client IP and create server
                         Servers[index].parentPCindex = Index;
                         table[sensorType].Add(Tuple.Create(Index, index));
 
-                        System.Console.WriteLine("Created SensorServer @ port " + Port);
+                        System.Console.WriteLine("Created SensorServer @ port " + serverPort);
                         index++;
                     }
                 }
