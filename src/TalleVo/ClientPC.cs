@@ -36,8 +36,6 @@ namespace TalleVo
 
         public ClientPC(IPAddress IP, int port, int index, string name, Dictionary<string, string>[] param)
         {
-            s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-
             this.IP = IP;
             this.port = port;
             this.Name = name;
